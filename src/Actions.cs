@@ -137,7 +137,7 @@ internal static class Actions
             }
             else if (from == player.GetInventory())
             {
-                taken = QuickStack.Run(player, false, item: item);
+                taken = QuickStack.Run(player, false, only: item);
             }
         }
         catch (Exception e)

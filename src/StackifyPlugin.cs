@@ -39,7 +39,7 @@ public sealed class StackifyPlugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 
     private ConfigEntry<T> Bind<T>(string section, string key, T value, string description, AcceptableValueBase range = null)
