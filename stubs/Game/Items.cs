@@ -194,15 +194,6 @@ public class Inventory
         amount = Math.Min(amount, item.m_stack);
         if (at != null) amount = Math.Min(amount, at.m_shared.m_maxStackSize - at.m_stack);
         if (amount <= 0) return false;
-        if (at == null && amount == item.m_stack)
-        {
-            fromInventory.m_inventory.Remove(item);
-            item.m_gridPos = new Vector2i(x, y);
-            m_inventory.Add(item);
-            fromInventory.Changed(true, true);
-            Changed(true, true);
-            return true;
-        }
         fromInventory.RemoveItem(item, amount);
         return AddItem(item, amount, x, y);
     }
