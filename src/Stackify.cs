@@ -188,7 +188,7 @@ namespace SelroDor
                 return false;
             }
 
-            return !InUse(c);
+            return singleplayer || !InUse(c);
         }
 
         private static bool InUse(Container c)
