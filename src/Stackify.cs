@@ -188,7 +188,7 @@ namespace SelroDor
                 return false;
             }
 
-            return singleplayer || !InUse(c);
+            return !InUse(c);
         }
 
         private static bool InUse(Container c)
@@ -223,11 +223,12 @@ namespace SelroDor
                 view.ClaimOwnership();
             }
 
+            // The local field is set in both modes, so this client sees the chest as busy even
+            // when only the ZDO carries the flag.
+            InUseFlag(c) = inUse;
+
             if (StackifyPlugin.QuietChests.Value)
             {
-                // The local field is set too, so this client sees the chest as busy even when only
-                // the ZDO carries the flag; SetInUse below sets it itself and opens no lid once it is set.
-                InUseFlag(c) = inUse;
                 // Mark it in the ZDO only, without opening the lid.
                 view.GetZDO().Set(InUseKey, inUse ? 1 : 0);
             }
