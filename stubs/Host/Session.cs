@@ -199,6 +199,9 @@ namespace Host
                         .Select(i => i.name.Substring(7) + "#" + ColorUtility.ToHtmlStringRGB(i.color)).ToArray();
                     if (shown.Length > 0) sb.Append($"{side}:{e.Position.x},{e.Position.y} {string.Join(" ", shown)}\n");
                 }
+            // And the frame on the held item's icon.
+            foreach (Image i in World.Gui.GetComponentsInChildren<Image>().Where(i => i.enabled && i.name.StartsWith("NorveRo") && i.transform.parent.name == "DragItem"))
+                sb.Append($"held {i.name.Substring(7)}#{ColorUtility.ToHtmlStringRGB(i.color)}\n");
             return sb.ToString();
         }
 
