@@ -21,6 +21,7 @@ public class FavoriteTests
             "key LeftAlt down\nclick p:2,3 right\nkey LeftAlt up\nkey RightAlt down\nclick c:0,1 left\nkey RightAlt up\nframes");
         Assert.Equal("p:0,3 ItemFrame#BA7E4E\np:2,3 SlotFrame#D2AB8C\nc:0,1 ItemFrame#BA7E4E\n", frames);
         Assert.Equal("slot 2 3\nitem $item_wood\n", File.ReadAllText(FavoritesFile(game)));
+        Assert.EndsWith("click\nclick\n", game.Run("sounds"));
 
         Assert.Contains("Favorited: won't be quick stacked", game.Run("tooltip p:0,3"));
         Assert.DoesNotContain("Favorited", game.Run("tooltip p:1,3"));
