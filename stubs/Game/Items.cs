@@ -32,7 +32,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Ammo = 9, Trophy = 13, Tool = 19 }
+        public enum ItemType { Material = 1, Consumable = 2, OneHandedWeapon = 3, Ammo = 9, Trophy = 13, Tool = 19 }
 
         public class SharedData
         {
@@ -70,18 +70,14 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private int m_width, m_height;
-    public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 
@@ -198,9 +194,7 @@ public class Inventory
         return AddItem(item, amount, x, y);
     }
 
+    /// <summary>Every change ends here; the screen reads the inventory each frame.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed(bool refreshGui, bool refreshWeight)
-    {
-        m_onChanged?.Invoke();
-    }
+    public void Changed(bool refreshGui, bool refreshWeight) { }
 }
