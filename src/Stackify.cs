@@ -188,7 +188,7 @@ namespace SelroDor
                 return false;
             }
 
-            return !InUse(c);
+            return singleplayer || !InUse(c);
         }
 
         private static bool InUse(Container c)
@@ -223,12 +223,11 @@ namespace SelroDor
                 view.ClaimOwnership();
             }
 
-            // The local field is set in both modes, so this client sees the chest as busy even
-            // when only the ZDO carries the flag.
-            InUseFlag(c) = inUse;
-
             if (StackifyPlugin.QuietChests.Value)
             {
+                // The local field is set too, so this client sees the chest as busy even when only
+                // the ZDO carries the flag; otherwise SetInUse sets it itself.
+                InUseFlag(c) = inUse;
                 // Mark it in the ZDO only, without opening the lid.
                 view.GetZDO().Set(InUseKey, inUse ? 1 : 0);
             }

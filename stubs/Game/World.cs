@@ -106,7 +106,7 @@ public class Container : MonoBehaviour
     /// <summary>Opening shows for everyone: the network object carries it and the lid opens.</summary>
     public void SetInUse(bool inUse)
     {
-        if (inUse) m_openEffects.Create(transform.position, transform.rotation);
+        if (inUse && !m_inUse) m_openEffects.Create(transform.position, transform.rotation);
         m_inUse = inUse;
         m_nview?.GetZDO()?.Set("InUse".GetStableHashCode(), inUse ? 1 : 0);
     }
