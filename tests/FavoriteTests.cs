@@ -33,7 +33,7 @@ public class FavoriteTests
         Assert.Contains("held ItemFrame#FF0000", game.Run("click p:0,3\nframes"));
         Assert.DoesNotContain("held", game.Run("wait 1\nclick p:0,3\nwait 1\nclick p:1,3\nframes"));
 
-        frames = game.Run("wait 1\nclick p:1,3\nset 04 - Favoriting/Favorite item frame color = BA7E4EFF\nset 04 - Favoriting/Favorite slot frame color = D2AB8CFF\nkey LeftAlt down\nclick p:0,3 left\nclick p:2,3 right\nkey LeftAlt up\nframes");
+        frames = game.Run("wait 1\nclick p:1,3\nkey LeftAlt down\nclick p:0,3 left\nclick p:2,3 right\nkey LeftAlt up\nframes");
         Assert.Equal("", frames);
         Assert.Equal("", File.ReadAllText(FavoritesFile(game)));
     }
@@ -120,7 +120,7 @@ public class FavoriteTests
         Assert.Equal("$item_arrows", inv.GetItemAt(1, 1).m_shared.m_name);
         Assert.Equal("$item_berries", inv.GetItemAt(1, 3).m_shared.m_name);
 
-        game.Run("key LeftControl down\ndown p:5,2\nenter p:6,1\nenter p:1,3\nup p:1,3\nleave\nkey LeftControl up\nset 02 - Restocking/Only favorites = false");
+        game.Run("key LeftControl down\ndown p:5,2\nenter p:6,1\nenter p:1,3\nup p:1,3\nleave\nkey LeftControl up");
         Assert.Equal(new[] { "$item_arrows", "$item_stone", "$item_wood" }, inv.GetAllItems().Select(i => i.m_shared.m_name).OrderBy(n => n));
     }
 }

@@ -33,7 +33,11 @@ public sealed class Game : IDisposable
 
     public string Show(string inventory) => Session.Run("show " + inventory);
 
-    public void Dispose() => World.Dispose();
+    public void Dispose()
+    {
+        World.Settings.Reset();
+        World.Dispose();
+    }
 
     /// <summary>Starts the host program as its own process, as README's start command does.</summary>
     public static string Start(string gameFolder, string script, params string[] options)

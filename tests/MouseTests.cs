@@ -1,3 +1,4 @@
+using Host;
 using Xunit;
 
 namespace Stackify.Tests;
@@ -5,12 +6,7 @@ namespace Stackify.Tests;
 /// <summary>J16 and J17: the mouse gestures on the inventory screen, opened beside a container.</summary>
 public class MouseTests
 {
-    // The stack at a slot as the grid shows it ("woodx5"), or "." for none.
-    private static string At(Game game, string inventory, int x, int y)
-    {
-        ItemDrop.ItemData item = game.Session.Inv(inventory).GetItemAt(x, y);
-        return item == null ? "." : item.m_shared.m_name.Replace("$item_", "") + "x" + item.m_stack;
-    }
+    private static string At(Game game, string inventory, int x, int y) => Session.Cell(game.Session.Inv(inventory), x, y);
 
     [Fact]
     public void DoubleClickGathersMatchingItemsFromBothInventoriesUpToAFullStack()

@@ -36,92 +36,72 @@ public class NearbyTests
     public void RestockDrainsTheOpenContainerFirstAndRangeZeroKeepsToIt()
     {
         using Game game = new Game();
-        try
-        {
-            game.Run("place open 5 0 0\nplace near 2 0 0\ngive arrows 30 open\ngive arrows 95 near\ngive arrows 10 player 0 1\n" +
-                     "open open\nkey LeftShift\nclick inv left");
-            Assert.DoesNotContain("arrows", game.Show("open"));
-            Assert.Contains("arrowsx35", game.Show("near"));
-            Assert.Contains("arrowsx100", game.Show("player"));
+        game.Run("place open 5 0 0\nplace near 2 0 0\ngive arrows 30 open\ngive arrows 95 near\ngive arrows 10 player 0 1\n" +
+                 "open open\nkey LeftShift\nclick inv left");
+        Assert.DoesNotContain("arrows", game.Show("open"));
+        Assert.Contains("arrowsx35", game.Show("near"));
+        Assert.Contains("arrowsx100", game.Show("player"));
 
-            game.Run("set 02 - Restocking/Range = 0\ngive mead 5 open\ngive berries 40 near\ngive mead 2 player 1 1\n" +
-                     "give berries 10 player 2 1\nclick inv left");
-            Assert.Contains("meadx7", game.Show("player"));
-            Assert.Contains("berriesx10", game.Show("player"));
-            Assert.Contains("berriesx40", game.Show("near"));
-        }
-        finally { game.Run("set 02 - Restocking/Range = 10"); }
+        game.Run("set 02 - Restocking/Range = 0\ngive mead 5 open\ngive berries 40 near\ngive mead 2 player 1 1\n" +
+                 "give berries 10 player 2 1\nclick inv left");
+        Assert.Contains("meadx7", game.Show("player"));
+        Assert.Contains("berriesx10", game.Show("player"));
+        Assert.Contains("berriesx40", game.Show("near"));
     }
 
     [Fact]
     public void OutsideSinglePlayerNearbyContainersNeedTheSettingAndSkipShipsAndBusyOnes()
     {
         using Game game = new Game();
-        try
-        {
-            game.Run(Place("a 3 0 0", "ship 4 0 0 ship", "busy 5 0 0 busy", "cart 6 0 0 cart busy") + Wood(7) + "open\npeers 1\nclick inv left");
-            Assert.Equal("woodx1", Held(game, "a"));
+        game.Run(Place("a 3 0 0", "ship 4 0 0 ship", "busy 5 0 0 busy", "cart 6 0 0 cart busy") + Wood(7) + "open\npeers 1\nclick inv left");
+        Assert.Equal("woodx1", Held(game, "a"));
 
-            game.Run($"set {Multi} = true\nclick inv left");
-            Assert.Equal("woodx50", Held(game, "a"));
-            foreach (string skipped in new[] { "ship", "busy", "cart" })
-                Assert.Equal("woodx1", Held(game, skipped));
+        game.Run($"set {Multi} = true\nclick inv left");
+        Assert.Equal("woodx50", Held(game, "a"));
+        foreach (string skipped in new[] { "ship", "busy", "cart" })
+            Assert.Equal("woodx1", Held(game, skipped));
 
-            // A public server with no one joined is no single player either.
-            game.Run(Place("b 3 1 0") + $"set {Multi} = false\npeers 0\nserver public\nclick inv left");
-            Assert.Equal("woodx1", Held(game, "b"));
-            game.Run("server\nclick inv left");
-            Assert.Equal("woodx50", Held(game, "b"));
-        }
-        finally { game.Run($"set {Multi} = false"); }
+        // A public server with no one joined is no single player either.
+        game.Run(Place("b 3 1 0") + $"set {Multi} = false\npeers 0\nserver public\nclick inv left");
+        Assert.Equal("woodx1", Held(game, "b"));
+        game.Run("server\nclick inv left");
+        Assert.Equal("woodx50", Held(game, "b"));
     }
 
     [Fact]
     public void NearbyContainersLeaveOutOthersOwnLockedWardedAndBySettingUnbuiltAndNonPieces()
     {
         using Game game = new Game();
-        try
-        {
-            // The ward guards its own container only: the others stand more than its 10 m away.
-            game.Run(Place("ward -8 0 0 warded", "mine 3 0 0", "other 3 1 0 player", "locked 3 2 0 locked", "unbuilt 3 3 0 unbuilt",
-                           "cart 4 0 0 cart", "ship 4 1 0 ship", "drawer 4 2 0 drawer", "busy 4 3 0 busy") + Wood(9) + "open\nclick inv left");
-            foreach (string used in new[] { "mine", "cart", "ship", "drawer", "busy" })
-                Assert.Equal("woodx50", Held(game, used));
-            foreach (string left in new[] { "ward", "other", "locked", "unbuilt" })
-                Assert.Equal("woodx1", Held(game, left));
+        // The ward guards its own container only: the others stand more than its 10 m away.
+        game.Run(Place("ward -8 0 0 warded", "mine 3 0 0", "other 3 1 0 player", "locked 3 2 0 locked", "unbuilt 3 3 0 unbuilt",
+                       "cart 4 0 0 cart", "ship 4 1 0 ship", "drawer 4 2 0 drawer", "busy 4 3 0 busy") + Wood(9) + "open\nclick inv left");
+        foreach (string used in new[] { "mine", "cart", "ship", "drawer", "busy" })
+            Assert.Equal("woodx50", Held(game, used));
+        foreach (string left in new[] { "ward", "other", "locked", "unbuilt" })
+            Assert.Equal("woodx1", Held(game, left));
 
-            game.Run(Place("cart2 5 0 0 cart", "drawer2 5 1 0 drawer") + "set 03 - Nearby Containers/Containers not built by players = true\n" +
-                     "set 03 - Nearby Containers/Carts, ships and other containers = false\nclick inv left");
-            Assert.Equal("woodx50", Held(game, "unbuilt"));
-            Assert.Equal("woodx50", Held(game, "drawer2"));
-            Assert.Equal("woodx1", Held(game, "cart2"));
-        }
-        finally
-        {
-            game.Run("set 03 - Nearby Containers/Containers not built by players = false\n" +
-                     "set 03 - Nearby Containers/Carts, ships and other containers = true");
-        }
+        game.Run(Place("cart2 5 0 0 cart", "drawer2 5 1 0 drawer") + "set 03 - Nearby Containers/Containers not built by players = true\n" +
+                 "set 03 - Nearby Containers/Carts, ships and other containers = false\nclick inv left");
+        Assert.Equal("woodx50", Held(game, "unbuilt"));
+        Assert.Equal("woodx50", Held(game, "drawer2"));
+        Assert.Equal("woodx1", Held(game, "cart2"));
     }
 
     [Fact]
     public void EachUsedContainerIsClaimedQuietlyOrVisiblySentAtOnceAndReleasedAfter()
     {
         using Game game = new Game();
-        try
-        {
-            // In multiplayer a container left busy would not be reached again.
-            game.Run($"peers 1\nset {Multi} = true\nplace box 3 0 0 size=3x1\ngive wood 1 box\nopen\nsounds\n" + Wood(1) + "click inv left");
-            Assert.Equal("rustle\n", game.Run("sounds"));
-            Assert.Equal(2, game.Run("sent").Split('\n').Count(l => l.StartsWith("zdo")));
+        // In multiplayer a container left busy would not be reached again.
+        game.Run($"peers 1\nset {Multi} = true\nplace box 3 0 0 size=3x1\ngive wood 1 box\nopen\nsounds\n" + Wood(1) + "click inv left");
+        Assert.Equal("rustle\n", game.Run("sounds"));
+        Assert.Equal(2, game.Run("sent").Split('\n').Count(l => l.StartsWith("zdo")));
 
-            game.Run("wait 1\nsounds\nset 03 - Nearby Containers/Quiet containers = false\n" + Wood(1) + "click inv left");
-            Assert.Equal("rustle\nchest_open\n", game.Run("sounds"));
-            Assert.Equal(4, game.Run("sent").Split('\n').Count(l => l.StartsWith("zdo")));
+        game.Run("wait 1\nsounds\nset 03 - Nearby Containers/Quiet containers = false\n" + Wood(1) + "click inv left");
+        Assert.Equal("rustle\nchest_open\n", game.Run("sounds"));
+        Assert.Equal(4, game.Run("sent").Split('\n').Count(l => l.StartsWith("zdo")));
 
-            game.Run("wait 1\nset 03 - Nearby Containers/Quiet containers = true\n" + Wood(1) + "click inv left");
-            Assert.Equal("woodx50 woodx50 woodx48", Held(game, "box"));
-        }
-        finally { game.Run($"set {Multi} = false\nset 03 - Nearby Containers/Quiet containers = true"); }
+        game.Run("wait 1\nset 03 - Nearby Containers/Quiet containers = true\n" + Wood(1) + "click inv left");
+        Assert.Equal("woodx50 woodx50 woodx48", Held(game, "box"));
     }
 
     [Fact]

@@ -12,7 +12,6 @@ namespace Stackify.Tests;
 public class PouchTests : IDisposable
 {
     private readonly Game game = new Game();
-    private readonly List<(string key, string value)> _changed = new List<(string, string)>();
 
     // The open chest and a box in range hold wood, berries, arrows and stone; a third container is
     // out of range. The player has some of each, wood on the hotbar and resin that no container holds.
@@ -32,19 +31,12 @@ public class PouchTests : IDisposable
         give resin 7 player 0 2
         open chest";
 
-    /// <summary>Changes a setting with the host's set command; it is put back after the test.</summary>
-    private string Set(string key, string value)
-    {
-        string[] sk = key.Split('/');
-        _changed.Add((key, World.Settings[sk[0], sk[1]]));
-        return game.Run($"set {key} = {value}");
-    }
+    private string Set(string key, string value) => game.Run($"set {key} = {value}");
 
     public void Dispose()
     {
         // The delayed feedback ends before the next test.
         game.Run("wait 1");
-        foreach ((string key, string value) in Enumerable.Reverse(_changed)) game.Run($"set {key} = {value}");
         game.Dispose();
     }
 

@@ -52,20 +52,12 @@ public class SettingsTests
     public void ChangedSettingsRedrawTheFavoriteFramesAndRebuildBothPouchTips()
     {
         using Game game = new Game();
-        try
-        {
-            game.Run("give wood 10 player 0 1\nopen\nkey LeftAlt\nclick p:0,1 left\nclick p:1,1 right\nkey LeftAlt up\n" +
-                     "set 04 - Favoriting/Favorite item frame color = FF0000FF\nset 04 - Favoriting/Favorite slot frame color = 00FF00FF");
-            Assert.Equal("p:0,1 ItemFrame#FF0000\np:1,1 SlotFrame#00FF00\n", game.Run("frames"));
+        game.Run("give wood 10 player 0 1\nopen\nkey LeftAlt\nclick p:0,1 left\nclick p:1,1 right\nkey LeftAlt up\n" +
+                 "set 04 - Favoriting/Favorite item frame color = FF0000FF\nset 04 - Favoriting/Favorite slot frame color = 00FF00FF");
+        Assert.Equal("p:0,1 ItemFrame#FF0000\np:1,1 SlotFrame#00FF00\n", game.Run("frames"));
 
-            game.Run("set 00 - Controls/Left click = Sort");
-            foreach (string pouch in new[] { "inv", "chest" })
-                Assert.Contains("\n<color=orange>Left click or Middle click</color>: sort by type\n", game.Run("tooltip " + pouch));
-        }
-        finally
-        {
-            game.Run("set 04 - Favoriting/Favorite item frame color = BA7E4EFF\nset 04 - Favoriting/Favorite slot frame color = D2AB8CFF\n" +
-                     "set 00 - Controls/Left click = QuickStack");
-        }
+        game.Run("set 00 - Controls/Left click = Sort");
+        foreach (string pouch in new[] { "inv", "chest" })
+            Assert.Contains("\n<color=orange>Left click or Middle click</color>: sort by type\n", game.Run("tooltip " + pouch));
     }
 }

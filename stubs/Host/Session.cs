@@ -180,12 +180,18 @@ namespace Host
             {
                 for (int x = 0; x < inv.GetWidth(); x++)
                 {
-                    ItemDrop.ItemData i = inv.GetItemAt(x, y);
-                    sb.Append((i == null ? "." : i.m_shared.m_name.Replace("$item_", "") + "x" + i.m_stack).PadRight(16));
+                    sb.Append(Cell(inv, x, y).PadRight(16));
                 }
                 sb.Append('\n');
             }
             return sb.ToString();
+        }
+
+        /// <summary>The stack at a slot ("woodx5"), or "." for none.</summary>
+        public static string Cell(Inventory inv, int x, int y)
+        {
+            ItemDrop.ItemData i = inv.GetItemAt(x, y);
+            return i == null ? "." : i.m_shared.m_name.Replace("$item_", "") + "x" + i.m_stack;
         }
 
         // Which frames and rings are shown on the slots of both grids.

@@ -287,6 +287,12 @@ namespace Host
     {
         private readonly BepInEx.Configuration.ConfigFile _file;
         public ConfigFileView(BepInEx.Configuration.ConfigFile file) { _file = file; }
+        /// <summary>Every setting back at its default.</summary>
+        public void Reset()
+        {
+            foreach (BepInEx.Configuration.ConfigDefinition d in _file.Keys) _file[d.Section, d.Key].BoxedValue = _file[d.Section, d.Key].DefaultValue;
+        }
+
         public string this[string section, string key]
         {
             get => _file[section, key].GetSerializedValue();

@@ -264,6 +264,7 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
+        public IEnumerable<ConfigDefinition> Keys => _entries.Keys.ToList();
 
         private void Reload()
         {
