@@ -188,7 +188,7 @@ namespace SelroDor
                 return false;
             }
 
-            return singleplayer || !InUse(c);
+            return !InUse(c);
         }
 
         private static bool InUse(Container c)

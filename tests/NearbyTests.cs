@@ -69,15 +69,15 @@ public class NearbyTests
     }
 
     [Fact]
-    public void NearbyContainersLeaveOutOthersOwnLockedWardedAndBySettingUnbuiltAndNonPieces()
+    public void NearbyContainersLeaveOutOthersOwnLockedWardedBusyAndBySettingUnbuiltAndNonPieces()
     {
         using Game game = new Game();
         // The ward guards its own container only: the others stand more than its 10 m away.
         game.Run(Place("ward -8 0 0 warded", "mine 3 0 0", "other 3 1 0 player", "locked 3 2 0 locked", "unbuilt 3 3 0 unbuilt",
                        "cart 4 0 0 cart", "ship 4 1 0 ship", "drawer 4 2 0 drawer", "busy 4 3 0 busy") + Wood(9) + "open\nclick inv left");
-        foreach (string used in new[] { "mine", "cart", "ship", "drawer", "busy" })
+        foreach (string used in new[] { "mine", "cart", "ship", "drawer" })
             Assert.Equal("woodx50", Held(game, used));
-        foreach (string left in new[] { "ward", "other", "locked", "unbuilt" })
+        foreach (string left in new[] { "ward", "other", "locked", "unbuilt", "busy" })
             Assert.Equal("woodx1", Held(game, left));
 
         game.Run(Place("cart2 5 0 0 cart", "drawer2 5 1 0 drawer") + "set 03 - Nearby Containers/Containers not built by players = true\n" +

@@ -56,8 +56,8 @@ public class PouchTests : IDisposable
         string tip = game.Run("enter inv\ntooltip inv");
         Assert.StartsWith("Stackify\n<color=orange>Left click</color>: quick stack\n<color=orange>Shift + left click</color>: restock\n", tip);
         Assert.Contains("<color=orange>Click while holding an item</color>: quick stack held item type", tip);
-        // The open chest and the box; the far one is out of range.
-        Assert.Contains("Containers in range: <color=orange>2</color>", tip);
+        // The box only: the open chest is in use and the far one is out of range.
+        Assert.Contains("Containers in range: <color=orange>1</color>", tip);
         Set("00 - Controls/Right click", "Sort");
         tip = game.Run("enter chest\ntooltip chest");
         Assert.StartsWith("Stackify (Container)\n", tip);
