@@ -62,8 +62,7 @@ namespace UnityEngine
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = original.transform.localPosition;
             copy.transform.localScale = original.transform.localScale;
-            foreach (GameObject g in copy.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList())
-                g.WakeAll();
+            copy.WakeTree();
             return copy;
         }
 
@@ -154,8 +153,14 @@ namespace UnityEngine
             m_activeSelf = value;
             List<Behaviour> after = Live();
             foreach (Behaviour b in before.Except(after)) Engine.Send(b, "OnDisable");
-            foreach (GameObject g in GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList()) g.WakeAll();
+            WakeTree();
             foreach (Behaviour b in after.Except(before)) Engine.Send(b, "OnEnable");
+        }
+
+        // Wakes every object of the tree that is now active.
+        internal void WakeTree()
+        {
+            foreach (GameObject g in GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList()) g.WakeAll();
         }
 
         private List<Behaviour> Live() =>
@@ -185,9 +190,15 @@ namespace UnityEngine
 
         internal void RemoveComponent(Component c)
         {
-            if (c is Behaviour b && b.enabled && activeInHierarchy) Engine.Send(b, "OnDisable");
-            if (c is Behaviour) Engine.Send(c, "OnDestroy");
+            Retire(c, activeInHierarchy);
             Components.Remove(c);
+        }
+
+        // A component's end: disabled if it was live, told it is destroyed, then dead.
+        private static void Retire(Component c, bool active)
+        {
+            if (c is Behaviour b && b.enabled && active) Engine.Send(b, "OnDisable");
+            if (c is Behaviour) Engine.Send(c, "OnDestroy");
             c.m_destroyed = true;
         }
 
@@ -196,12 +207,7 @@ namespace UnityEngine
             if (m_destroyed) return;
             foreach (Transform child in transform.Children.ToList()) child.gameObject.Kill();
             bool active = activeInHierarchy;
-            foreach (Component c in Components.ToList())
-            {
-                if (c is Behaviour b && b.enabled && active) Engine.Send(b, "OnDisable");
-                if (c is Behaviour) Engine.Send(c, "OnDestroy");
-                c.m_destroyed = true;
-            }
+            foreach (Component c in Components.ToList()) Retire(c, active);
             transform.SetParent(null, false);
             m_destroyed = true;
             Engine.Objects.Remove(this);
@@ -430,7 +436,7 @@ namespace UnityEngine
             _frame++;
             Time.unscaledDeltaTime = dt;
             Time.unscaledTime += dt;
-            foreach (Behaviour b in Objects.ToList().Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<Behaviour>()).ToList())
+            foreach (Behaviour b in All<Behaviour>().Where(b => b.gameObject.activeInHierarchy).ToList())
                 if (b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy && !b.m_destroyed) Send(b, "Update");
             Resume(co => !co.EndOfFrame && co.Frame < _frame && Time.unscaledTime >= co.WakeAt);
             Resume(co => co.EndOfFrame);

@@ -43,7 +43,7 @@ namespace Host
                 if (line.Trim().Length > 0 && !line.TrimStart().StartsWith("#")) Console.WriteLine("> " + line.Trim());
                 Console.Write(session.Run(line));
             }
-            if (eaqs || others.Count > 0 || GarvoTixLoaded) Console.Write(Handed());
+            Console.Write(Handed());
             return 0;
         }
 

@@ -261,12 +261,11 @@ namespace Host
         };
 
         /// <summary>Gives items into an inventory, at a slot when one is named.</summary>
-        public static ItemDrop.ItemData Give(Inventory inv, string item, int count, int x = -1, int y = -1)
+        public static void Give(Inventory inv, string item, int count, int x = -1, int y = -1)
         {
             ItemDrop.ItemData data = Item(item, count);
             if (x < 0) inv.AddItem(data);
             else inv.AddItem(data, count, x, y);
-            return inv.GetItemAt(x < 0 ? data.m_gridPos.x : x, x < 0 ? data.m_gridPos.y : y);
         }
 
         public void Dispose()
