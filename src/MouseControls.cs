@@ -109,11 +109,12 @@ internal static class MouseControls
         if (amount <= 0 || take <= 0) return;
 
         // The game's handler may move fewer items than asked or replace the drag, so the moved
-        // count is measured from the stack size before and after.
+        // count is measured from the stack size before and after; a whole stack placed on an empty
+        // slot moves there itself, so all of it was placed.
         int before = held.m_stack;
         DragAmount(gui) = take;
         Selected.Invoke(gui, new object?[] { grid, existing, pos, InventoryGrid.Modifier.Select });
-        int placed = Mathf.Max(0, before - held.m_stack);
+        int placed = to.ContainsItem(held) && held.m_gridPos == pos ? before : Mathf.Max(0, before - held.m_stack);
         // Example: amount 10, take 5, stack falls from 10 to 5, so placed is 5 and remaining is 5.
         // The drag continues with 5, or is set up again on the held item if the handler replaced
         // it.

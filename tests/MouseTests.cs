@@ -53,6 +53,11 @@ public class MouseTests
             + "click p:7,1 left");
         string[] row = { ".", "woodx1", "woodx2", "woodx1", "woodx1", "woodx1", ".", "." };
         for (int x = 0; x < 8; x++) Assert.Equal(row[x], At(game, "player", x, 1));
+
+        // A single item right-clicked onto an empty slot stays there and is no longer held.
+        game.Run("give wood 1 player 0 2\nclick p:0,2 left\nclick p:1,2 right\nclick p:2,2 left");
+        Assert.Equal("woodx1", At(game, "player", 1, 2));
+        Assert.Equal(".", At(game, "player", 2, 2));
     }
 
     [Fact]

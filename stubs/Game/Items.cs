@@ -181,7 +181,7 @@ public class Inventory
         return AddItem(item);
     }
 
-    /// <summary>Moves an amount onto the slot: an empty slot takes it, the same item merges.</summary>
+    /// <summary>Moves an amount onto the slot: an empty slot takes it, the same item merges; a whole stack moves itself within one inventory.</summary>
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         ItemDrop.ItemData at = GetItemAt(x, y);
@@ -190,6 +190,12 @@ public class Inventory
         amount = Math.Min(amount, item.m_stack);
         if (at != null) amount = Math.Min(amount, at.m_shared.m_maxStackSize - at.m_stack);
         if (amount <= 0) return false;
+        if (at == null && amount == item.m_stack && fromInventory == this)
+        {
+            item.m_gridPos = new Vector2i(x, y);
+            Changed(true, true);
+            return true;
+        }
         fromInventory.RemoveItem(item, amount);
         return AddItem(item, amount, x, y);
     }
