@@ -681,10 +681,14 @@ internal static class StackifyButtons
         }
 
         UpdateTips();
-        // Any setting change rebuilds both tips so the bindings shown stay current.
-        StackifyPlugin.Instance.Config.SettingChanged += (_, _) => UpdateTips();
+        // Any setting change rebuilds both tips so the bindings shown stay current; the handler is
+        // added once, however often the screen is built.
+        StackifyPlugin.Instance.Config.SettingChanged -= RebuildTips;
+        StackifyPlugin.Instance.Config.SettingChanged += RebuildTips;
         SetIcons();
     }
+
+    private static void RebuildTips(object sender, SettingChangedEventArgs e) => UpdateTips();
 
     private static readonly AccessTools.FieldRef<InventoryGui, InventoryGrid> ContainerGrid =
         AccessTools.FieldRefAccess<InventoryGui, InventoryGrid>("m_containerGrid");

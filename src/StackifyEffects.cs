@@ -38,6 +38,8 @@ namespace SelroDor
             // an inconsistent order.
             hits.Sort((a, b) =>
             {
+                // A chest destroyed since the hits were gathered sorts last, unread.
+                if (!a.Chest || !b.Chest) return (!a.Chest).CompareTo(!b.Chest);
                 if (a.Chest == open) return -1;
                 if (b.Chest == open) return 1;
                 return (a.Chest.transform.position - from).sqrMagnitude
