@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Stackify.Tests;
 
-/// <summary>J16 and J17: the mouse gestures on the inventory screen, opened beside a container.</summary>
+/// <summary>The mouse gestures on the inventory screen, opened beside a container.</summary>
 public class MouseTests
 {
     private static string At(Game game, string inventory, int x, int y) => Session.Cell(game.Session.Inv(inventory), x, y);

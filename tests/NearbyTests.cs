@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Stackify.Tests;
 
-/// <summary>Nearby containers (J18), sorting another peer's container (J19), other plug-ins (J21).</summary>
+/// <summary>Nearby containers, sorting another peer's container, other plug-ins.</summary>
 public class NearbyTests
 {
     private const string Multi = "03 - Nearby Containers/Nearby containers in multiplayer";

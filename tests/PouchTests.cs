@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Stackify.Tests;
 
-/// <summary>The two pouches and the panels' middle click, as a player uses them (jobs J3-J11, J20).</summary>
+/// <summary>The two pouches and the panels' middle click, as a player uses them.</summary>
 public class PouchTests : IDisposable
 {
     private readonly Game game = new Game();

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Stackify.Tests;
 
-/// <summary>Settings carried over from older files on load (J2), and changed while running.</summary>
+/// <summary>Settings carried over from older files on load, and changed while running.</summary>
 public class SettingsTests
 {
     private const string OldControls = "[00 - Controls]\nLeft click = Sort\nRight click = QuickStack\nMiddle click = Restock\n" +
