@@ -169,7 +169,7 @@ internal static class MouseControls
     /// and null mean none, so the next slot always counts as new.
     /// </summary>
     private static Vector2i s_lastDrag = new(-1, -1);
-    private static Vector2i s_lastShift = new(-1, -1);
+    private static Vector2i s_lastCtrl = new(-1, -1);
     private static Vector2i s_lastClickPos = new(-1, -1);
     /// <summary>
     /// Set to -1 after a double click, so a third click starts a new pair.
@@ -177,7 +177,7 @@ internal static class MouseControls
     private static float s_lastClick = -1f;
     private static InventoryGrid s_lastClickGrid = default!;
     private static InventoryGrid s_lastDragGrid = default!;
-    private static InventoryGrid s_lastShiftGrid = default!;
+    private static InventoryGrid s_lastCtrlGrid = default!;
     /// <summary>
     /// Set after a shift+right-click half pickup, so the same right press does not place items
     /// straight back. Cleared when the right button is released.
@@ -194,22 +194,22 @@ internal static class MouseControls
     {
         InventoryGui gui = InventoryGui.instance;
         if (gui == null || !InventoryGui.IsVisible() || Player.m_localPlayer == null || !At(element, out InventoryGrid grid, out Vector2i pos)) return;
-        bool full = ZInput.GetMouseButton(1), drag = ZInput.GetMouseButton(0);
-        if (!full) Released(1);
-        if (!drag || !Ctrl) Released(0);
+        bool rightDown = ZInput.GetMouseButton(1), leftDown = ZInput.GetMouseButton(0);
+        if (!rightDown) Released(1);
+        if (!leftDown || !Ctrl) Released(0);
         Inventory source = Inv(grid);
         ItemDrop.ItemData? item = source.GetItemAt(pos.x, pos.y);
         ItemDrop.ItemData? held = DragItem(gui);
-        if (full && held != null && !s_halfPickupPress && (pos != s_lastDrag || grid != s_lastDragGrid))
+        if (rightDown && held != null && !s_halfPickupPress && (pos != s_lastDrag || grid != s_lastDragGrid))
         { s_lastDrag = pos; s_lastDragGrid = grid; Place(gui, grid, pos, false); }
-        if (drag && Ctrl && held == null && (pos != s_lastShift || grid != s_lastShiftGrid))
-        { s_lastShift = pos; s_lastShiftGrid = grid; if (item != null && !Fav(item, source)) MoveViaVanilla(gui, grid, item, pos); }
+        if (leftDown && Ctrl && held == null && (pos != s_lastCtrl || grid != s_lastCtrlGrid))
+        { s_lastCtrl = pos; s_lastCtrlGrid = grid; if (item != null && !Fav(item, source)) MoveViaVanilla(gui, grid, item, pos); }
     }
 
     internal static void Released(int button)
     {
         if (button == 1) { s_halfPickupPress = false; s_lastDrag = new(-1, -1); s_lastDragGrid = null!; }
-        else if (button == 0) { s_lastShift = new(-1, -1); s_lastShiftGrid = null!; }
+        else if (button == 0) { s_lastCtrl = new(-1, -1); s_lastCtrlGrid = null!; }
     }
 
     /// <summary>
@@ -348,9 +348,9 @@ internal static class MouseControls
             Vector2i p = (Vector2i)AccessTools.Method(typeof(InventoryGrid), "GetButtonPos").Invoke(__instance, new object[] { clickHandler.gameObject });
             ItemDrop.ItemData? under = Inv(__instance).GetItemAt(p.x, p.y);
             float now = Time.unscaledTime;
-            bool double_click = now - s_lastClick < 0.3f && s_lastClickGrid == __instance && s_lastClickPos == p;
-            s_lastClick = double_click ? -1f : now; s_lastClickGrid = __instance; s_lastClickPos = p;
-            if (double_click && under != null && !Ctrl && !Shift && (DragItem(gui) == null || DragItem(gui) == under))
+            bool doubleClick = now - s_lastClick < 0.3f && s_lastClickGrid == __instance && s_lastClickPos == p;
+            s_lastClick = doubleClick ? -1f : now; s_lastClickGrid = __instance; s_lastClickPos = p;
+            if (doubleClick && under != null && !Ctrl && !Shift && (DragItem(gui) == null || DragItem(gui) == under))
             {
                 if (DragItem(gui) == null) SetupDrag.Invoke(gui, new object[] { under, Inv(__instance), under.m_stack });
                 FillHeld(gui);
@@ -358,11 +358,11 @@ internal static class MouseControls
             }
             if (DragItem(gui) != null) return true;
             if (!Ctrl) return true;
-            if (s_lastShift != p || s_lastShiftGrid != __instance)
+            if (s_lastCtrl != p || s_lastCtrlGrid != __instance)
             {
                 if (under != null && !Fav(under, Inv(__instance))) MoveViaVanilla(gui, __instance, under, p);
             }
-            s_lastShift = p; s_lastShiftGrid = __instance;
+            s_lastCtrl = p; s_lastCtrlGrid = __instance;
             return false;
         }
     }
