@@ -144,7 +144,7 @@ internal static class Sorting
 	{
 		// With no favorites (chests) there is no hotbar to protect, so row 0 is always treated as
 		// sortable.
-		bool hotbarFavorites = favorites is null || StackifyPlugin.SortHotbar.Value;
+		bool sortHotbar = favorites is null || StackifyPlugin.SortHotbar.Value;
 
 		List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>();
 		HashSet<Vector2i> kept = new HashSet<Vector2i>();
@@ -154,7 +154,7 @@ internal static class Sorting
 			// An item is sorted only inside the given rows and, with favorites, when neither its
 			// item nor its slot is favorited; hotbar-row items (y == 0) stay put unless hotbar
 			// sorting is on. Everything else keeps its slot and blocks that slot for placement.
-			if (inRows && (favorites is null || (!favorites.IsItemFavorited(item.m_shared) && (item.m_gridPos.y > 0 || hotbarFavorites) && !favorites.IsSlotFavorited(item.m_gridPos))))
+			if (inRows && (favorites is null || (!favorites.IsItemFavorited(item.m_shared) && (item.m_gridPos.y > 0 || sortHotbar) && !favorites.IsSlotFavorited(item.m_gridPos))))
 				items.Add(item);
 			else
 				kept.Add(item.m_gridPos);
@@ -188,7 +188,7 @@ internal static class Sorting
 			});
 		}
 
-		List<Vector2i> slots = Slots(inv, rows, hotbarFavorites, favorites, kept);
+		List<Vector2i> slots = Slots(inv, rows, sortHotbar, favorites, kept);
 		// Items past the number of free slots keep their old position; with as many slots as
 		// items, every item gets one.
 		for (int i = 0; i < items.Count && i < slots.Count; i++)
@@ -291,7 +291,7 @@ internal static class Sorting
 		if (moved is { Count: 0 }) return;
 
 		GameObject move = MoveSound(gui);
-		StackifyEffects.Runner.Get().StartCoroutine(Actions.After(0.1f, () => StackifyEffects.PlayUi(move, 1f)));
+		StackifyEffects.Runner.Get().StartCoroutine(Actions.After(Actions.ResultDelay, () => StackifyEffects.PlayUi(move, 1f)));
 
 		if (moved is not null)
 			StackifyEffects.Runner.Get().StartCoroutine(Ripple(grid, moved));
