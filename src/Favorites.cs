@@ -22,7 +22,7 @@ namespace SelroDor
         private static readonly Dictionary<InventoryElement, Image[]> Frames = new Dictionary<InventoryElement, Image[]>();
         private static readonly List<Image> Previewing = new List<Image>();
         private static readonly AccessTools.FieldRef<GuiBar, Color> BarColor = AccessTools.FieldRefAccess<GuiBar, Color>("m_originalColor");
-        private static readonly Color Blue = new Color(0.376f, 0.66f, 0.897f, 1f);
+        private static readonly Color Blue = StackifyEffects.Blue;
         private static GameObject _click;
         private static Sprite _border;
         private const string SlotFrame = "NorveRoSlotFrame";

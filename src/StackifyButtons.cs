@@ -231,11 +231,9 @@ internal static class StackifyButtons
         {
             try
             {
-                int n;
-                open = QuickStack.Preview(p, false, out n, held).Count > 0;
-                float dummy;
+                open = QuickStack.Preview(p, false, out _, held).Count > 0;
                 openChest = Restock.PreviewOnly(p, StackifyPlugin.CurrentContainer.Invoke(gui), held,
-                    out dummy).Count > 0;
+                    out _).Count > 0;
             }
             catch (Exception e)
             {

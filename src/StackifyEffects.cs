@@ -58,7 +58,7 @@ namespace SelroDor
             {
                 // Steps is unrolled here so the finally block always releases the count, including
                 // when the coroutine is stopped or its host destroyed.
-                foreach (object __ in Steps(kind, hits, player)) yield return __;
+                foreach (object step in Steps(kind, hits, player)) yield return step;
             }
             finally { --_playing; }
         }
@@ -349,9 +349,8 @@ namespace SelroDor
                     if (m == null || !m.HasProperty(EmissionId)) continue;
                     if (!blues.TryGetValue(m, out Material b))
                     {
-                        Material fresh = new Material(m);
-                        fresh.name = m.name + " (Stackify blue)";
-                        b = fresh;
+                        b = new Material(m);
+                        b.name = m.name + " (Stackify blue)";
                         Color hdr = m.GetColor(EmissionId);
                         // The blue is scaled so its brightest channel equals the original's
                         // brightest channel. For an emission peak of 4, k = 4/0.897 ≈ 4.46.
